@@ -1,0 +1,3 @@
+namespace PublisherBackend.CampaignRetrievement;
+
+public sealed record AssemblyMarker;

@@ -1,0 +1,3 @@
+namespace PublisherBackend.CampaignRetrievement.CampaignAcceptance;
+
+public class AcceptsLimitExceededException: Exception;

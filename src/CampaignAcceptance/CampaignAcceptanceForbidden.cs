@@ -1,0 +1,5 @@
+namespace PublisherBackend.CampaignRetrievement.CampaignAcceptance;
+
+public class AcceptanceForbiddenException: AcceptRequestUnprocessableException;
+
+public class AcceptRequestUnprocessableException: Exception;

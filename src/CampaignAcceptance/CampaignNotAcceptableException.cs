@@ -1,0 +1,9 @@
+/*
+ * Thrown when the platform reports a campaign as not acceptable.
+ */
+namespace PublisherBackend.CampaignRetrievement.CampaignAcceptance
+{
+    public class CampaignNotAcceptableException : AcceptRequestUnprocessableException
+    {
+    }
+}

@@ -1,0 +1,3 @@
+namespace PublisherBackend.CampaignRetrievement.Campaigns;
+
+public sealed record CampaignArtifact(string Name, string Value, bool IsDepleted);

@@ -1,0 +1,6 @@
+namespace PublisherBackend.CampaignRetrievement.Campaigns.Models;
+
+public sealed record TabModel(
+    string Code,
+    string[] Tags
+);

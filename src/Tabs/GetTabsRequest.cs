@@ -1,0 +1,6 @@
+namespace PublisherBackend.CampaignRetrievement.Tabs;
+
+public sealed record GetTabsRequest : RequestBase
+{
+    public string CustomerId { get; set; } = null!;
+}
