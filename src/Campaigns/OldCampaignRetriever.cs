@@ -17,7 +17,6 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Platform.Campaign.Management.Contracts.TracksForPublisher;
-using PublisherBackend.CampaignRetrievement.Contracts.Models;
 using PublisherBackend.CampaignRetrievement.CreateUtmCustomerPermission;
 using PublisherBackend.CampaignRetrievement.Campaigns.Models;
 using PublisherBackend.CampaignRetrievement.Contracts;
@@ -31,6 +30,8 @@ using StackExchange.Redis;
 using Track = Platform.Campaign.Management.Contracts.TracksForPublisher.Track;
 
 namespace PublisherBackend.CampaignRetrievement.Campaigns;
+
+using Campaign = PublisherBackend.Storage.Models.Campaign;
 
 public class OldCampaignRetriever : ICampaignRetriever
 {
@@ -333,6 +334,7 @@ public class OldCampaignRetriever : ICampaignRetriever
             AdditionalValidators = campaign.AdditionalValidators.ToArray(),
             AcceptGroupId = campaign.AcceptGroupId,
             Tags = campaign.Tags,
+            RequiredCardTypes = [],
             Artifacts = customerData.Artifacts.TryGetValue(campaign.Id, out var artifacts)
                 ? artifacts.Where(x => !x.IsDepleted).ToArray()
                 : null,

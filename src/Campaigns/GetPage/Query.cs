@@ -8,8 +8,10 @@ using PublisherBackend.CampaignRetrievement.Campaigns.NewCampaignRetriever;
 
 namespace PublisherBackend.CampaignRetrievement.Campaigns.GetPage
 {
-    public class Query : IRequest<IPageableReadOnlyCollection<CampaignResponse>>, IPageableRequest
+    public record Query : GetCampaignsPageRequest, IRequest<IPageableReadOnlyCollection<NewCampaignRetriever.CampaignResponse>>, IPageableRequest
     {
+        public Guid PublisherId { get; set; }
+
         uint IPageableRequest.MinPageCount => 10;
         uint IPageableRequest.MaxPageCount => 100;
         uint IPageableRequest.DefaultPageCount => 100;

@@ -26,7 +26,10 @@ using PublisherBackend.ConfigHub.Client;
 
 namespace PublisherBackend.CampaignRetrievement.Campaigns.GetPage;
 
-public class QueryHandler
+using CampaignModel = NewCampaignRetriever.CampaignModel;
+using CampaignResponse = NewCampaignRetriever.CampaignResponse;
+
+public class QueryHandler : IRequestHandler<Query, IPageableReadOnlyCollection<CampaignResponse>>
 {
     private readonly PublisherBackendDbContext _dbContext;
     private readonly IJsonObjectConverter<IReadOnlyCollection<MechanicsDefinition>> _mechanicConverter;
@@ -212,7 +215,7 @@ public class QueryHandler
             .ThenInclude(x => x.CampaignItem)
             .Include(x => x.CampaignCustomerTags.Where(t => t.DeletedAt == null))
             .Where(x =>
-                x.Type != (int)CampaignType.CustomerCampaign &&
+                x.Type != CampaignType.CustomerCampaign &&
                 (!x.StartedAt.HasValue || x.StartedAt.Value.Date <= now.Date) &&
                 (!x.FinishedAt.HasValue || x.FinishedAt.Value.Date >= now.Date))
             .Select(x => new CampaignModel(x, _markupTagsConverter, _imagesDictionaryConverter, _imagesForLocalizationDictionaryConverter, _mechanicConverter)).ToListAsync(ct));

@@ -7,6 +7,8 @@ using PublisherBackend.Storage.Models;
 
 namespace PublisherBackend.CampaignRetrievement.Campaigns.NewCampaignRetriever;
 
+using Campaign = PublisherBackend.Storage.Models.Campaign;
+
 public sealed record CampaignModel
 {
     public CampaignModel()

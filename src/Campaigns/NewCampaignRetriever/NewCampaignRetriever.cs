@@ -8,6 +8,7 @@ using Campaign.Retriever.Contracts.CampaignTracks.GetForCampaignsByCodes;
 using Core.Exceptions;
 using Core.Extensions;
 using Core.Serialization;
+using Core.Storage.EntityFrameworkCore;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
@@ -57,7 +58,7 @@ public class NewCampaignRetriever : INewCampaignRetriever
 			.NotDeleted()
 			.Include(x => x.CampaignItems.Where(i => i.DeletedAt == null))
 			.ThenInclude(x => x.CampaignItem)
-			.Where(x => x.Type != CampaignObjectType.Order && x.PublisherId == publisherId)
+			.Where(x => x.Type != CampaignType.Order && x.PublisherId == publisherId)
 			.Where(x => x.Code == request.Code)
 			.SingleOrDefaultAsync(ct);
 
@@ -70,7 +71,7 @@ public class NewCampaignRetriever : INewCampaignRetriever
 			.NotDeleted()
 			.Include(x => x.CampaignItems.Where(i => i.DeletedAt == null))
 			.ThenInclude(x => x.CampaignItem)
-			.FirstOrDefaultAsync(o => o.Id == request.Id && o.PublisherId == publisherId && o.Type != CampaignObjectType.Order, ct);
+			.FirstOrDefaultAsync(o => o.Id == request.Id && o.PublisherId == publisherId && o.Type != CampaignType.Order, ct);
 
 		return await GetCampaignResponseAsync(c, request.CustomerId, publisherId, ct);
 	}
@@ -84,7 +85,7 @@ public class NewCampaignRetriever : INewCampaignRetriever
 		return _dbContext.Campaigns
 			.AsNoTracking()
 			.Where(x => x.PublisherId == publisherId
-				&& x.Type != CampaignObjectType.Order
+				&& x.Type != CampaignType.Order
 				&& (!x.StartedAt.HasValue || (x.StartedAt.HasValue && x.StartedAt.Value.Date <= started.Date))
 				&& ((x.DeletedAt == null && (!x.FinishedAt.HasValue || (x.FinishedAt.HasValue && x.FinishedAt.Value.Date >= dateLimit.Date)))
 					|| (x.DeletedAt != null && (!x.StartedAt.HasValue || (x.StartedAt.HasValue && x.StartedAt.Value.Date <= x.DeletedAt.Value.Date))
