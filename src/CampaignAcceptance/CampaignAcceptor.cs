@@ -191,6 +191,7 @@ namespace PublisherBackend.CampaignRetrievement.CampaignAcceptance
                 Storage.Models.CustomerCampaignAccept created = new()
                 {
                     Id = response.Id,
+                    PublisherId = publisherId,
                     CustomerId = customerId,
                     CampaignId = campaignId,
                     CreatedAt = DateTime.UtcNow,

@@ -258,7 +258,7 @@ public class OldCampaignRetriever : ICampaignRetriever
         var query = dbContext.Campaigns
             .AsNoTracking()
             .NotDeleted()
-            .Where(o => o.Type != CampaignType.Loyalty)
+            .Where(o => o.Type != CampaignType.Loyalty && o.PublisherId == publisherId)
             .Where(o => !o.StartedAt.HasValue || (o.StartedAt.HasValue && o.StartedAt.Value.Date <= now.Date))
             .Where(o => !o.FinishedAt.HasValue || (o.FinishedAt.HasValue && o.FinishedAt.Value.Date >= now.Date));
 
@@ -405,7 +405,7 @@ public class OldCampaignRetriever : ICampaignRetriever
 
     private static (decimal, bool) CalcStage(int stage, long totalObjectsLimitedAmount, float totalObjectsCount, MechanicsDefinition mechanics)
     {
-        if (mechanics == null || stage - 1 > mechanics.Stages.Count)
+        if (mechanics == null || stage + 1 > mechanics.Stages.Count)
             return (0m, false);
 
         var stageData = mechanics.Stages.ElementAt(stage);
@@ -501,7 +501,7 @@ public class OldCampaignRetriever : ICampaignRetriever
         var customerCampaignsData = customerCampaigns.Select(x =>
         {
             var camp = campaigns.First(c => c.Code == x.CampaignCode);
-            return new CustomerCampaignModel(x.Id, x.CreatedAt.UtcDateTime,
+            return new CustomerCampaignModel(camp.Id, x.CreatedAt.UtcDateTime,
                 camp.Mechanics?.FirstOrDefault(m => m.Id == x.CampaignMechanicsId)?.Code);
         }).GroupBy(x => x.CampaignId)
           .ToDictionary(x => x.Key, x => x.MaxBy(t => t.CreatedAt));

@@ -11,7 +11,7 @@ public sealed class PlatformApiHandler(StandInStore store) : HttpMessageHandler
 {
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
-        var path = request.RequestUri!.AbsolutePath.Trim('/').Split('/');
+        var path = request.RequestUri!.AbsolutePath.Split('/').SkipWhile(x => x != "v3").ToArray();
         if (path is not ["v3", "customers", var customerId, "campaign-accepts", ..])
             return new HttpResponseMessage(HttpStatusCode.NotFound);
 

@@ -27,7 +27,7 @@ public class Campaign : ISoftDeletable
     public string? Currency { get; set; }
     public Guid? AcceptGroupId { get; set; }
     public string[]? Tags { get; set; }
-    public AdditionalCampaignValidator[]? AdditionalValidators { get; set; }
+    public AdditionalCampaignValidator[] AdditionalValidators { get; set; } = [];
     public int? MaxNumberOfParticipations { get; set; }
     public int? MaxReward { get; set; }
     public bool? HideIfPromoExhausted { get; set; }

@@ -114,6 +114,7 @@ public class CampaignResponse
             ? artifacts.Where(x => !x.IsDepleted).ToArray()
             : null;
         IsCampaignExhausted = campaign.IsCampaignExhausted;
+        Tags = campaign.Tags;
 
         if (campaign.Mechanics.Count > 1 && customer.Campaigns.TryGetValue(campaign.Id, out var value))
             Mechanics = string.IsNullOrEmpty(value.CampaignMechanicsCode)
