@@ -1,7 +1,11 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Campaign.Retriever.Contracts.CampaignTracks.GetForCampaignsByCodes;
+using Core.CustomerCampaigns.Contracts;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Platform.Campaign.Management.Contracts.TracksForPublisher;
 using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models;
 using Stubs.Services;
@@ -14,8 +18,10 @@ using Campaign = PublisherBackend.Storage.Models.Campaign;
 /// The program from api/, started once for all tests on the PostgreSQL and Redis of the settings.
 /// Every test seeds under a publisher id of its own, so no test needs a clean-up.
 /// </summary>
-public sealed class Backend : WebApplicationFactory<Program>
+public class Backend : WebApplicationFactory<Program>
 {
+    public const string TwoStages = """[{"Goal":100,"Reward":10},{"Goal":200,"Reward":20}]""";
+
     public HttpClient Http => _http ??= CreateClient();
     private HttpClient? _http;
 
@@ -27,6 +33,12 @@ public sealed class Backend : WebApplicationFactory<Program>
         var dbContext = scope.ServiceProvider.GetRequiredService<PublisherBackendDbContext>();
         dbContext.AddRange(entities);
         await dbContext.SaveChangesAsync();
+    }
+
+    public async Task<T> InScope<T>(Func<IServiceProvider, Task<T>> action)
+    {
+        using var scope = Services.CreateScope();
+        return await action(scope.ServiceProvider);
     }
 
     public async Task<JsonNode> Get(string url)
@@ -43,6 +55,12 @@ public sealed class Backend : WebApplicationFactory<Program>
         return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
     }
 
+    public static string[] Codes(JsonNode page) => page["items"]!.AsArray().Select(x => (string)x!["code"]!).ToArray();
+
+    public static string Mechanics(string code = "main", string constraints = "{}", string goalType = "Amount",
+        string stages = TwoStages, Guid? id = null) =>
+        $$"""[{"Id":"{{id ?? Guid.NewGuid()}}","Code":"{{code}}","IsDefault":true,"StageGoalType":"{{goalType}}","Stages":{{stages}},"Constraints":{{constraints}}}]""";
+
     public static Campaign NewCampaign(Guid publisherId, string code, Action<Campaign>? change = null)
     {
         var campaign = new Campaign
@@ -54,10 +72,51 @@ public sealed class Backend : WebApplicationFactory<Program>
             IsAvailableForAll = true,
             StartedAt = DateTime.UtcNow.AddDays(-1),
             Tags = [],
-            Mechanics = """[{"Id":"5f0c0a38-8f3e-4a36-9d55-3c1e7d1e0001","Code":"main","IsDefault":true,"Stages":[{"Goal":100,"Reward":10}]}]""",
+            Mechanics = Mechanics(),
         };
         change?.Invoke(campaign);
         return campaign;
+    }
+
+    public async Task<Campaign> SeedUtmOption(Guid publisherId, string promo, string source)
+    {
+        var campaign = NewCampaign(publisherId, "closed", x => x.IsAvailableForAll = false);
+        await Seed(campaign, new CustomerSourceOption
+        {
+            Id = Guid.NewGuid(), PublisherId = publisherId, UtmPromo = promo, UtmSource = source,
+            CustomerSourceOptionCampaigns = [new() { Id = Guid.NewGuid(), PublisherId = publisherId, Campaign = campaign }],
+        });
+        return campaign;
+    }
+
+    public void Grant(Guid publisherId, string customerId, string code, CustomerCampaignPermission permission,
+        DateTimeOffset startedAt, Guid? mechanicsId = null)
+    {
+        lock (Store)
+            Store.CustomerCampaigns.Add(new(publisherId, customerId, new CustomerCampaign
+            {
+                Id = Guid.NewGuid(), CampaignCode = code, Permission = permission, StartedAt = startedAt,
+                CreatedAt = startedAt, CampaignMechanicsId = mechanicsId,
+            }));
+    }
+
+    public void AddTrack(Guid publisherId, string customerId, Campaign campaign, Action<Track>? change = null)
+    {
+        var track = new Track
+        {
+            Id = Guid.NewGuid(), CustomerId = customerId, Campaign = new(campaign.Id, campaign.Code),
+            CampaignMechanics = new("main"), IsActive = true, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow,
+        };
+        change?.Invoke(track);
+        lock (Store)
+            Store.Tracks.Add(new(publisherId, null, track));
+    }
+
+    public void SetParticipations(Guid publisherId, string code, int participations)
+    {
+        lock (Store)
+            Store.CampaignTracks.Add(new(publisherId, null, new ResultElement(new global::Campaign.Retriever.Contracts.CampaignTracks.GetForCampaignsByCodes.CampaignRef(code),
+                new JObject { ["participationTimesForAllCustomers"] = participations })));
     }
 }
 
