@@ -35,6 +35,12 @@ public class Backend : WebApplicationFactory<Program>
         await dbContext.SaveChangesAsync();
     }
 
+    public async Task InScope(Func<IServiceProvider, Task> action)
+    {
+        using var scope = Services.CreateScope();
+        await action(scope.ServiceProvider);
+    }
+
     public async Task<T> InScope<T>(Func<IServiceProvider, Task<T>> action)
     {
         using var scope = Services.CreateScope();
