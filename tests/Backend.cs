@@ -10,6 +10,9 @@ using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models;
 using Stubs.Services;
 
+// Both hosts make the schema at start: one at a time, so a new database is made once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PublisherBackend.Tests;
 
 using Campaign = PublisherBackend.Storage.Models.Campaign;

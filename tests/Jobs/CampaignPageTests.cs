@@ -23,9 +23,11 @@ public sealed class CampaignPageTests(Backend backend)
     public async Task A_page_lists_the_running_campaigns_with_the_customers_data()
     {
         var running = NewCampaign(_publisherId, "running", x => { x.SortOrder = 2; x.AcceptGroupId = Guid.NewGuid(); });
+        var first = NewCampaign(_publisherId, "first", x => x.SortOrder = 1);
         await backend.Seed(
             running,
-            NewCampaign(_publisherId, "first", x => x.SortOrder = 1),
+            first,
+            new CustomerProfile { Id = Guid.NewGuid(), PublisherId = _publisherId, CustomerId = "c1", CampaignId = first.Id, Weight = 1 },
             NewCampaign(_publisherId, "members", x => { x.SortOrder = 3; x.Tags = ["Authorized"]; }),
             NewCampaign(_publisherId, "future", x => x.StartedAt = DateTime.UtcNow.AddDays(2)),
             NewCampaign(_publisherId, "over", x => x.FinishedAt = DateTime.UtcNow.AddDays(-2)),
@@ -39,7 +41,7 @@ public sealed class CampaignPageTests(Backend backend)
 
         var page = await Page(new { publisherId = _publisherId, customerId = "c1" });
         Assert.Equal(3, (int)page["totalCount"]!);
-        Assert.Equal(["running", "first", "members"], Codes(page));
+        Assert.Equal(["running", "members", "first"], Codes(page));
         var item = page["items"]![0]!;
         Assert.Equal(1, (int)item["totalTracksCount"]!);
         Assert.Equal(10, (int)item["totalTracksCashback"]!);
