@@ -23,6 +23,7 @@ public sealed class AlteredBackend : Backend
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
+        base.ConfigureWebHost(builder);
         builder.ConfigureAppConfiguration(x => x.AddInMemoryCollection(
             new Dictionary<string, string?> { ["ConfigHub:cymelio:isCymelioCrutchEnabled"] = "true" }));
         builder.ConfigureServices(services =>

@@ -2,7 +2,9 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Campaign.Retriever.Contracts.CampaignTracks.GetForCampaignsByCodes;
 using Core.CustomerCampaigns.Contracts;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Platform.Campaign.Management.Contracts.TracksForPublisher;
@@ -24,6 +26,12 @@ using Campaign = PublisherBackend.Storage.Models.Campaign;
 public class Backend : WebApplicationFactory<Program>
 {
     public const string TwoStages = """[{"Goal":100,"Reward":10},{"Goal":200,"Reward":20}]""";
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.ConfigureAppConfiguration(x => x.AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["ConnectionStrings:PublisherBackend"] = "Host=localhost;Database=publisher_backend_tests;Username=postgres;Password=postgres",
+        }));
 
     public HttpClient Http => _http ??= CreateClient();
     private HttpClient? _http;
