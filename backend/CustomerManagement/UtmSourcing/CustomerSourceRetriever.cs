@@ -21,7 +21,8 @@ public class CustomerSourceRetriever(PublisherBackendDbContext dbContext) : ICus
         return await dbContext.CustomerSourceOptions
             .AsNoTracking()
             .NotDeleted()
-            .Include(x => x.CustomerSourceOptionCampaigns)
+            .Include(x => x.CustomerSourceOptionCampaigns.Where(c => c.PublisherId == publisherId
+                && c.DeletedAt == null && c.Campaign.DeletedAt == null))
             .ThenInclude(x => x.Campaign)
             .Where(x => x.PublisherId == publisherId
                 && x.UtmPromo == utmOptions.Promo
