@@ -95,15 +95,16 @@ public class Backend : WebApplicationFactory<Program>
         return campaign;
     }
 
-    public async Task<Campaign> SeedUtmOption(Guid publisherId, string promo, string source)
+    public async Task<CustomerSourceOption> SeedUtmOption(Guid publisherId, string promo, string source)
     {
         var campaign = NewCampaign(publisherId, "closed", x => x.IsAvailableForAll = false);
-        await Seed(campaign, new CustomerSourceOption
+        var option = new CustomerSourceOption
         {
             Id = Guid.NewGuid(), PublisherId = publisherId, UtmPromo = promo, UtmSource = source,
             CustomerSourceOptionCampaigns = [new() { Id = Guid.NewGuid(), PublisherId = publisherId, Campaign = campaign }],
-        });
-        return campaign;
+        };
+        await Seed(campaign, option);
+        return option;
     }
 
     public void Grant(Guid publisherId, string customerId, string code, CustomerCampaignPermission permission,

@@ -1,11 +1,9 @@
 using Campaign.Retriever.Contracts.Chains.GetCurrentChainsForCampaigns;
 using Core.RedisStorage;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PublisherBackend.CampaignRetrievement;
 using PublisherBackend.CustomerManagement.Contracts;
 using PublisherBackend.Platform.Contracts.Campaign;
-using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models;
 using PublisherBackend.Storage.Models.Tag;
 using StackExchange.Redis;
@@ -73,12 +71,10 @@ public sealed class CampaignPageTests(Backend backend)
     [Fact]
     public async Task Utm_options_grant_the_source_options_campaigns_and_clear_the_cache()
     {
-        await backend.SeedUtmOption(_publisherId, "spring", "mail");
-        var optionId = await backend.InScope(s => s.GetRequiredService<PublisherBackendDbContext>().CustomerSourceOptions
-            .Where(x => x.PublisherId == _publisherId).Select(x => x.Id).SingleAsync());
+        var option = await backend.SeedUtmOption(_publisherId, "spring", "mail");
         var unlinked = NewCampaign(_publisherId, "unlinked", x => x.IsAvailableForAll = false);
         await backend.Seed(unlinked, new CustomerSourceOptionCampaign
-            { Id = Guid.NewGuid(), PublisherId = _publisherId, CustomerSourceOptionId = optionId, Campaign = unlinked, DeletedAt = DateTime.UtcNow });
+            { Id = Guid.NewGuid(), PublisherId = _publisherId, CustomerSourceOptionId = option.Id, Campaign = unlinked, DeletedAt = DateTime.UtcNow });
         var utm = new UtmOptions { Promo = "spring", Source = "mail" };
         var cache = backend.Services.GetRequiredService<IRedisDatabaseProvider>().GetDatabase();
         RedisKey[] keys = [CacheKeys.CustomerCampaignsData("c1", _publisherId), CacheKeys.CustomerCampaignPermission("c1", utm, _publisherId)];

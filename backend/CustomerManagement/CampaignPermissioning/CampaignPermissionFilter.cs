@@ -34,7 +34,7 @@ public class CampaignPermissionFilter(IMediator mediator, ICustomerSourceRetriev
                 (last.Permission == CustomerCampaignPermission.Denied ? denied : allowed).Add(last.CampaignCode);
 
             var source = await sourceRetriever.GetForCustomerAndExplicitUtmOptions(customerId, publisherId, utmOptions, ct);
-            foreach (var optionCampaign in source?.CustomerSourceOptionCampaigns.Where(x => x.DeletedAt == null) ?? [])
+            foreach (var optionCampaign in source?.CustomerSourceOptionCampaigns ?? [])
             {
                 if (!allowed.Contains(optionCampaign.Campaign.Code) && !denied.Contains(optionCampaign.Campaign.Code))
                     (optionCampaign.IsDenied ? denied : allowed).Add(optionCampaign.Campaign.Code);
