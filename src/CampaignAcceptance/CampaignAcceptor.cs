@@ -100,6 +100,11 @@ namespace PublisherBackend.CampaignRetrievement.CampaignAcceptance
 
             string campaignCode = await GetCampaignCodeByCampaignId(campaignId);
 
+            if (string.IsNullOrWhiteSpace(campaignCode))
+            {
+                throw new NotFoundException();
+            }
+
             try
             {
                 // A platform 404 arrives as CampaignNotFoundException and is swallowed, so the

@@ -153,6 +153,32 @@ public sealed class CampaignPageTests(Backend backend)
     }
 
     [Fact]
+    public async Task A_group_is_exhausted_by_its_items_finished_tracks_on_the_page_and_alone()
+    {
+        var itemA = NewCampaign(_publisherId, "item-a", x => x.IsAvailableForAll = false);
+        var itemB = NewCampaign(_publisherId, "item-b", x => x.IsAvailableForAll = false);
+        await backend.Seed(NewCampaign(_publisherId, "bundle", x =>
+        {
+            x.ObjectType = CampaignObjectType.Group;
+            x.MaxNumberOfParticipations = 2;
+            x.CampaignItems = [new() { Id = Guid.NewGuid(), CampaignItem = itemA }, new() { Id = Guid.NewGuid(), CampaignItem = itemB }];
+        }));
+        backend.AddTrack(_publisherId, "c1", itemA, x => x.IsActive = false);
+        backend.AddTrack(_publisherId, "c1", itemB, x => x.IsActive = false);
+        backend.AddTrack(_publisherId, "c2", itemA, x => x.IsActive = false);
+        backend.AddTrack(_publisherId, "c2", itemB);
+
+        foreach (var (customerId, exhausted) in new[] { ("c1", true), ("c2", false) })
+        {
+            var page = await Page(new { publisherId = _publisherId, customerId });
+            Assert.Equal(["bundle"], Codes(page));
+            Assert.Equal(exhausted, (bool)page["items"]![0]!["isCampaignExhausted"]!);
+            var alone = await backend.Get($"/publishers/{_publisherId}/campaigns/bundle?customerId={customerId}");
+            Assert.Equal(exhausted, (bool)alone["isCampaignExhausted"]!);
+        }
+    }
+
+    [Fact]
     public async Task A_page_count_is_held_to_the_querys_bounds()
     {
         await backend.Seed(Enumerable.Range(0, 12).Select(i => NewCampaign(_publisherId, $"p{i:00}", x => x.SortOrder = (uint)i)).ToArray<object>());

@@ -78,19 +78,21 @@ public sealed class CampaignTests(Backend backend)
         var amount = NewCampaign(_publisherId, "amount");
         var receipts = NewCampaign(_publisherId, "receipts", x => x.Mechanics = Mechanics(goalType: "Receipt", stages: """[{"Goal":3,"Reward":1},{"Goal":5,"Reward":2}]"""));
         var done = NewCampaign(_publisherId, "done");
-        await backend.Seed(amount, receipts, done);
+        var past = NewCampaign(_publisherId, "past");
+        await backend.Seed(amount, receipts, done, past);
         backend.AddTrack(_publisherId, "c1", amount, x => { x.Stage = 1; x.TotalObjectsLimitedAmount = 150; x.TotalObjectsCount = 9; });
         backend.AddTrack(_publisherId, "c1", receipts, x => { x.Stage = 0; x.TotalObjectsLimitedAmount = 150; x.TotalObjectsCount = 4; });
         backend.AddTrack(_publisherId, "c1", done, x => x.Stage = 2);
+        backend.AddTrack(_publisherId, "c1", past, x => x.Stage = 3);
 
         var stages = new List<(decimal, bool)>();
-        foreach (var code in new[] { "amount", "receipts", "done" })
+        foreach (var code in new[] { "amount", "receipts", "done", "past" })
         {
             var track = (await Campaign(code))["lastTrack"]!;
             stages.Add(((decimal)track["remainToNextStage"]!, (bool)track["isStageCompleted"]!));
         }
 
-        Assert.Equal([(50m, false), (-1m, true), (0m, false)], stages);
+        Assert.Equal([(50m, false), (-1m, true), (0m, false), (0m, false)], stages);
     }
 
     [Fact]

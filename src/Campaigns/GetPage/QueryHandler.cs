@@ -138,6 +138,8 @@ public class QueryHandler : IRequestHandler<Query, IPageableReadOnlyCollection<C
                 Mechanics = x.Mechanics.Select(m => new CampaignInfo.MechanicData(m.Id, m.Code,
                     m.Constraints?.MaxTracksCount?.Value)).ToList()
             }).ToList();
+        campaignInfos.AddRange(campaignsIdsPopulatedFromGroups.Except(campaignInfos.Select(x => x.Id))
+            .Select(id => new CampaignInfo { Id = id }));
 
         var customer = CustomerModel.Empty;
         if (!string.IsNullOrEmpty(request.CustomerId))
@@ -357,13 +359,13 @@ public class QueryHandler : IRequestHandler<Query, IPageableReadOnlyCollection<C
         var t = mechanic?.Constraints?.MaxTracksCount?.Value;
         var tracks = campaignsTracks.GetValueOrDefault(campaign.Id, Array.Empty<TrackModel>());
 
-        if (t.HasValue && tracks.NotEmpty())
+        if (t.HasValue && (tracks.NotEmpty() || campaign.CampaignGroupItemIds is not null))
         {
             var actualTracks = tracks.Where(t => !t.IsActive).ToArray();
 
             if (campaign.ObjectType == CampaignObjectType.Group)
             {
-                actualTracks = campaignsTracks.Where(x => campaign.CampaignGroupItemIds.Contains(x.Key)).SelectMany(x => x.Value).ToArray();
+                actualTracks = campaignsTracks.Where(x => campaign.CampaignGroupItemIds.Contains(x.Key)).SelectMany(x => x.Value).Where(t => !t.IsActive).ToArray();
             }
             
             

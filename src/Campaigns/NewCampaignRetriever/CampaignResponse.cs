@@ -269,7 +269,7 @@ public class CampaignResponse
         float totalObjectsCount,
         MechanicsDefinitionDto mechanics)
     {
-        if (mechanics is null || stage - 1 > mechanics.Stages.Count)
+        if (mechanics is null || stage > mechanics.Stages.Count)
             return (decimal.Zero, false);
 
         if (mechanics.Stages.Count == stage)

@@ -139,13 +139,13 @@ public class NewCampaignRetriever : INewCampaignRetriever
 					publisherId,
 					customerId,
 					DateTime.UtcNow,
-					new()
-					{
+					[
 						new CampaignInfo
 						{
 							Id = campaign.Id, Code = campaign.Code, Mechanics = mechanicsDefinitions.Select(m => new CampaignInfo.MechanicData(m.Id, m.Code, m.Constraints?.MaxTracksCount)).ToList()
-						}
-					},
+						},
+						.. campaignIds.Where(id => id != campaign.Id).Select(id => new CampaignInfo { Id = id })
+					],
 					customerCampaigns),
 				ct);
 		}
@@ -187,12 +187,12 @@ public class NewCampaignRetriever : INewCampaignRetriever
 		var maxTracksCountFromMechanic = mechanic?.Constraints?.MaxTracksCount?.Value;
 		var campaignHasTracks = campaignsTracks.GetValueOrDefault(campaign.Id, Array.Empty<TrackModel>());
 
-		if (maxTracksCountFromMechanic.HasValue && !campaignHasTracks.Empty())
+		if (maxTracksCountFromMechanic.HasValue && (!campaignHasTracks.Empty() || campaign.CampaignGroupItemIds is not null))
 		{
 			var publishedTrackModels = campaignHasTracks.Where(t => !t.IsActive).ToArray();
 			if (campaign.ObjectType == CampaignObjectType.Print)
 			{
-				publishedTrackModels = campaignsTracks.Where(x => campaign.CampaignGroupItemIds.Contains(x.Key)).SelectMany(x => x.Value).ToArray();
+				publishedTrackModels = campaignsTracks.Where(x => campaign.CampaignGroupItemIds.Contains(x.Key)).SelectMany(x => x.Value).Where(t => !t.IsActive).ToArray();
 			}
 
 			if (publishedTrackModels.Any())
