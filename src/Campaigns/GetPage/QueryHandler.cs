@@ -64,9 +64,9 @@ public class QueryHandler : IRequestHandler<Query, IPageableReadOnlyCollection<C
 
     public async Task<IPageableReadOnlyCollection<CampaignResponse>> Handle(Query request, CancellationToken ct)
     {
-        var utmEnabled = await _configHub.GetBool("cymelio.isCymelioCrutchEnabled", request.PublisherId);
+        var isCymelioCrutchEnabled = await _configHub.GetBool("cymelio.isCymelioCrutchEnabled", request.PublisherId);
         var isCymelioCrutchCustomer = false;
-        if (utmEnabled && !string.IsNullOrEmpty(request.CustomerId))
+        if (isCymelioCrutchEnabled && !string.IsNullOrEmpty(request.CustomerId))
         {
             isCymelioCrutchCustomer = await _redisCache.KeyExistsAsync($"cymelio_crutch_customer_{request.CustomerId}{request.PublisherId}");
         }
@@ -158,7 +158,7 @@ public class QueryHandler : IRequestHandler<Query, IPageableReadOnlyCollection<C
                 customer.Profiles,
                 x => x.Id,
                 x => x.Key,
-                (model, tracks) => model with {Weight = tracks.FirstOrDefault(new KeyValuePair<Guid, int>(model.Id, 0)).Value}
+                (model, profiles) => model with {Weight = profiles.FirstOrDefault(new KeyValuePair<Guid, int>(model.Id, 0)).Value}
             ).ToArray();
         }
 
@@ -337,7 +337,7 @@ public class QueryHandler : IRequestHandler<Query, IPageableReadOnlyCollection<C
             yield break;
         
         var campaignCodesThatNeedCampaignTracksLookup = campaignModels
-            .Where(campaign => ((string?)campaign.MarkupTags.Value<string?>(
+            .Where(campaign => (campaign.MarkupTags.Value<string?>(
                 "showMaxParticipationTimesForAllCustomers") ?? "").Equals("true")).ToImmutableDictionary(campaign => campaign.Code);
 
         Dictionary<string, ResultElement>? campaignTracks = campaignTracksResponse.Where(x => campaignCodesThatNeedCampaignTracksLookup.ContainsKey(x.Key))
@@ -356,10 +356,10 @@ public class QueryHandler : IRequestHandler<Query, IPageableReadOnlyCollection<C
         var tracksIsExhausted = false;
         var participationTimesIsExhausted = false;
         
-        var t = mechanic?.Constraints?.MaxTracksCount?.Value;
+        var maxTracksCount = mechanic?.Constraints?.MaxTracksCount?.Value;
         var tracks = campaignsTracks.GetValueOrDefault(campaign.Id, Array.Empty<TrackModel>());
 
-        if (t.HasValue && (tracks.NotEmpty() || campaign.CampaignGroupItemIds is not null))
+        if (maxTracksCount.HasValue && (tracks.NotEmpty() || campaign.CampaignGroupItemIds is not null))
         {
             var actualTracks = tracks.Where(t => !t.IsActive).ToArray();
 
@@ -369,7 +369,7 @@ public class QueryHandler : IRequestHandler<Query, IPageableReadOnlyCollection<C
             }
             
             
-            if (actualTracks.Any() && actualTracks.Length >= t!.Value)
+            if (actualTracks.Any() && actualTracks.Length >= maxTracksCount!.Value)
             {
                 tracksIsExhausted = true;
             }

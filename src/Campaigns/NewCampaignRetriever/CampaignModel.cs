@@ -76,7 +76,6 @@ public sealed record CampaignModel
                     maxReward),
                 mechanicDef.RewardableCampaignProductCodes,
                 mechanicDef.AdditionalConditions));
-#pragma warning restore CS0618 // Тип или член устарел
         }
 
 

@@ -58,22 +58,22 @@ public class CampaignResponse
                     .SelectMany(x => x.Value)
                     .ToArray();
 
-        DateTimeOffset? campaignJoined = campaign.FinishedAt;
+        DateTimeOffset? finishedAt = campaign.FinishedAt;
 
         if (customerCampaigns.NotEmpty())
         {
             customerCampaigns = customerCampaigns.OrderBy(x => x.StartedAt).ToList();
-            var lastAccepted = customerCampaigns
+            var lastPermission = customerCampaigns
                 .Where(x => x.StartedAt <= now).MaxBy(x => x.StartedAt);
-            if (lastAccepted is null || lastAccepted.Permission == CustomerCampaignPermission.Accepted)
+            if (lastPermission is null || lastPermission.Permission == CustomerCampaignPermission.Accepted)
             {
-                var campaignChildStart = customerCampaigns
+                var nextWithdrawal = customerCampaigns
                     .Where(x => x.StartedAt > now && x.Permission == CustomerCampaignPermission.Withdrew)
                     .MinBy(x => x.StartedAt);
 
-                campaignJoined = campaignChildStart?.StartedAt < campaignJoined || campaignJoined is null
-                    ? campaignChildStart?.StartedAt ?? campaignJoined
-                    : campaignJoined;
+                finishedAt = nextWithdrawal?.StartedAt < finishedAt || finishedAt is null
+                    ? nextWithdrawal?.StartedAt ?? finishedAt
+                    : finishedAt;
             }
             else
             {
@@ -84,8 +84,8 @@ public class CampaignResponse
                     if(customerCampaign.Permission != CustomerCampaignPermission.Withdrew) 
                         break;
                     
-                    campaignJoined = campaignJoined < customerCampaign.StartedAt
-                        ? campaignJoined
+                    finishedAt = finishedAt < customerCampaign.StartedAt
+                        ? finishedAt
                         : customerCampaign.StartedAt;
                 }
             }
@@ -97,7 +97,7 @@ public class CampaignResponse
         Code = campaign.Code;
         ObjectType = campaign.ObjectType;
         StartedAt = DateTime.SpecifyKind(campaign.StartedAt?.Date ?? DateTime.MinValue.Date, DateTimeKind.Unspecified);
-        FinishedAt = campaignJoined?.Date;
+        FinishedAt = finishedAt?.Date;
         Name = campaign.Name;
         Description = campaign.Description;
         ProductsTitle = campaign.ProductsTitle;
@@ -257,10 +257,10 @@ public class CampaignResponse
             ? new(maxObjectForCustomer, (decimal)total)
             : null,
             maxCashbackForAll.HasValue || totalCashback != 0
-                ? new(maxCashbackForAll, (decimal)totalCashback)
+                ? new(maxCashbackForAll, totalCashback)
                 : null,
             participationTimesForAllCustomers.HasValue
-            ? new(participationTimesForAllCustomers, (decimal)totalParticipationTimesForAllCustomers)
+            ? new(participationTimesForAllCustomers, totalParticipationTimesForAllCustomers)
             : null);
     }
 

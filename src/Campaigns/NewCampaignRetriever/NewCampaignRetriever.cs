@@ -53,7 +53,7 @@ public class NewCampaignRetriever : INewCampaignRetriever
 
 	public async Task<CampaignResponse> GetAsync(GetCampaignByCodeRequest request, Guid publisherId, CancellationToken ct)
 	{
-		PublisherBackend.Storage.Models.Campaign? c = await _dbContext.Campaigns
+		PublisherBackend.Storage.Models.Campaign? campaign = await _dbContext.Campaigns
 			.AsNoTracking()
 			.NotDeleted()
 			.Include(x => x.CampaignItems.Where(i => i.DeletedAt == null))
@@ -62,31 +62,30 @@ public class NewCampaignRetriever : INewCampaignRetriever
 			.Where(x => x.Code == request.Code)
 			.SingleOrDefaultAsync(ct);
 
-		return await GetCampaignResponseAsync(c, request.CustomerId, publisherId, ct);
+		return await GetCampaignResponseAsync(campaign, request.CustomerId, publisherId, ct);
 	}
 
 	public async Task<CampaignResponse> GetAsync(GetCampaignByIdRequest request, Guid publisherId, CancellationToken ct)
 	{
-		PublisherBackend.Storage.Models.Campaign? c = await _dbContext.Campaigns.AsNoTracking()
+		PublisherBackend.Storage.Models.Campaign? campaign = await _dbContext.Campaigns.AsNoTracking()
 			.NotDeleted()
 			.Include(x => x.CampaignItems.Where(i => i.DeletedAt == null))
 			.ThenInclude(x => x.CampaignItem)
 			.FirstOrDefaultAsync(o => o.Id == request.Id && o.PublisherId == publisherId && o.Type != CampaignType.Order, ct);
 
-		return await GetCampaignResponseAsync(c, request.CustomerId, publisherId, ct);
+		return await GetCampaignResponseAsync(campaign, request.CustomerId, publisherId, ct);
 	}
 
 	public Task<CampaignOverview[]> GetOverviewAsync(Guid publisherId, CancellationToken ct)
 	{
-		DateTime started = DateTime.UtcNow;
-		int c = _options.Days;
-		DateTime dateLimit = started.AddDays(-c);
+		DateTime now = DateTime.UtcNow;
+		DateTime dateLimit = now.AddDays(-_options.Days);
 
 		return _dbContext.Campaigns
 			.AsNoTracking()
 			.Where(x => x.PublisherId == publisherId
 				&& x.Type != CampaignType.Order
-				&& (!x.StartedAt.HasValue || (x.StartedAt.HasValue && x.StartedAt.Value.Date <= started.Date))
+				&& (!x.StartedAt.HasValue || (x.StartedAt.HasValue && x.StartedAt.Value.Date <= now.Date))
 				&& ((x.DeletedAt == null && (!x.FinishedAt.HasValue || (x.FinishedAt.HasValue && x.FinishedAt.Value.Date >= dateLimit.Date)))
 					|| (x.DeletedAt != null && (!x.StartedAt.HasValue || (x.StartedAt.HasValue && x.StartedAt.Value.Date <= x.DeletedAt.Value.Date))
 						&& x.DeletedAt > dateLimit)))
@@ -124,7 +123,7 @@ public class NewCampaignRetriever : INewCampaignRetriever
 
 		if (!string.IsNullOrEmpty(customerId))
 		{
-			Core.Contracts.PageableReadOnlyCollection<Core.CustomerCampaigns.Contracts.CustomerCampaign>? pageableRc = await _mediator.Send(
+			Core.Contracts.PageableReadOnlyCollection<Core.CustomerCampaigns.Contracts.CustomerCampaign>? customerCampaignsPage = await _mediator.Send(
 				new Core.CustomerCampaigns.Contracts.GetPage.Query
 				{
 					PublisherId = publisherId,
@@ -132,7 +131,7 @@ public class NewCampaignRetriever : INewCampaignRetriever
 					CampaignCodes = new() { campaign.Code }
 				}, ct);
 
-			customerCampaigns = pageableRc?.Items.ToList();
+			customerCampaigns = customerCampaignsPage?.Items.ToList();
 
 			customerModel = await _mediator.Send(
 				new PublisherBackend.CampaignRetrievement.CustomerCampaigns.Get.Query(
@@ -164,17 +163,17 @@ public class NewCampaignRetriever : INewCampaignRetriever
 			campaignTrack = trackResponse.FirstOrDefault(track => track.Campaign.Code == campaign.Code);
 		}
 
-		CampaignModel campaignResponse = new(campaign, _markupTagsConverter, _imagesDictionaryConverter, _imagesForLocalizationDictionaryConverter, _mechanicConverter);
+		CampaignModel campaignModel = new(campaign, _markupTagsConverter, _imagesDictionaryConverter, _imagesForLocalizationDictionaryConverter, _mechanicConverter);
 		await CheckIfCampaignIsExhaustedAsync(
-			campaignResponse,
+			campaignModel,
 			customerModel.Tracks,
-			campaignResponse.Mechanics.Count > 1 && customerModel.Campaigns.TryGetValue(campaignResponse.Id, out CustomerCampaignModel customerCampaign)
+			campaignModel.Mechanics.Count > 1 && customerModel.Campaigns.TryGetValue(campaignModel.Id, out CustomerCampaignModel customerCampaign)
 				? string.IsNullOrEmpty(customerCampaign.CampaignMechanicsCode)
-					? campaignResponse.Mechanics.FirstOrDefault(x => x.IsDefault)
-					: campaignResponse.Mechanics.FirstOrDefault(x => x.Code == customerCampaign.CampaignMechanicsCode)
-				: campaignResponse.Mechanics.FirstOrDefault(x => x.IsDefault), ct);
+					? campaignModel.Mechanics.FirstOrDefault(x => x.IsDefault)
+					: campaignModel.Mechanics.FirstOrDefault(x => x.Code == customerCampaign.CampaignMechanicsCode)
+				: campaignModel.Mechanics.FirstOrDefault(x => x.IsDefault), ct);
 
-		return new CampaignResponse(campaignResponse, customerModel, customerCampaigns?.Where(cc => cc.CampaignCode == campaign.Code).ToList(), DateTime.UtcNow, campaignTrack);
+		return new CampaignResponse(campaignModel, customerModel, customerCampaigns?.Where(cc => cc.CampaignCode == campaign.Code).ToList(), DateTime.UtcNow, campaignTrack);
 	}
 
 	private async Task CheckIfCampaignIsExhaustedAsync(CampaignModel campaign, IReadOnlyDictionary<Guid, TrackModel[]> campaignsTracks, MechanicsDefinitionDto? mechanic, CancellationToken ct)
@@ -185,19 +184,19 @@ public class NewCampaignRetriever : INewCampaignRetriever
 		var tracks = await _mediator.Send(new Campaign.Retriever.Contracts.CampaignTracks.GetForCampaignsByCodes.Query(campaign.PublisherId, new List<string> { campaign.Code }), ct);
 		var campaignsTracksByCodes = tracks.ToImmutableDictionary(x => x.Campaign.Code);
 		var maxTracksCountFromMechanic = mechanic?.Constraints?.MaxTracksCount?.Value;
-		var campaignHasTracks = campaignsTracks.GetValueOrDefault(campaign.Id, Array.Empty<TrackModel>());
+		var customerTracks = campaignsTracks.GetValueOrDefault(campaign.Id, Array.Empty<TrackModel>());
 
-		if (maxTracksCountFromMechanic.HasValue && (!campaignHasTracks.Empty() || campaign.CampaignGroupItemIds is not null))
+		if (maxTracksCountFromMechanic.HasValue && (!customerTracks.Empty() || campaign.CampaignGroupItemIds is not null))
 		{
-			var publishedTrackModels = campaignHasTracks.Where(t => !t.IsActive).ToArray();
+			var finishedTracks = customerTracks.Where(t => !t.IsActive).ToArray();
 			if (campaign.ObjectType == CampaignObjectType.Print)
 			{
-				publishedTrackModels = campaignsTracks.Where(x => campaign.CampaignGroupItemIds.Contains(x.Key)).SelectMany(x => x.Value).Where(t => !t.IsActive).ToArray();
+				finishedTracks = campaignsTracks.Where(x => campaign.CampaignGroupItemIds.Contains(x.Key)).SelectMany(x => x.Value).Where(t => !t.IsActive).ToArray();
 			}
 
-			if (publishedTrackModels.Any())
+			if (finishedTracks.Any())
 			{
-				if (publishedTrackModels.Length >= maxTracksCountFromMechanic)
+				if (finishedTracks.Length >= maxTracksCountFromMechanic)
 				{
 					isTracksLimitReached = true;
 				}
