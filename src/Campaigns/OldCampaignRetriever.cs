@@ -340,7 +340,7 @@ public class OldCampaignRetriever : ICampaignRetriever
                 : null,
         };
         result.Mechanics =
-            GetMechanics(campaign.Mechanics, customerData.Campaigns.TryGetValue(campaign.Id, out var c) ? c : null);
+            GetMechanics(campaign.Mechanics, customerData.Campaigns.TryGetValue(campaign.Id, out var customerCampaignModel) ? customerCampaignModel : null);
         
         if (customerData.CampaignAccepts.ContainsKey(campaign.Id))
         {
@@ -506,7 +506,7 @@ public class OldCampaignRetriever : ICampaignRetriever
         }).GroupBy(x => x.CampaignId)
           .ToDictionary(x => x.Key, x => x.MaxBy(t => t.CreatedAt));
 
-        var campaignAcceptsEnumerable = await dbContext.CustomerCampaignAccepts
+        var campaignAccepts = await dbContext.CustomerCampaignAccepts
             .AsNoTracking()
             .NotDeleted()
             .Where(x => x.CustomerId == customerId && campaignIds.Contains(x.CampaignId) && x.FinishedAt > now)
@@ -524,17 +524,17 @@ public class OldCampaignRetriever : ICampaignRetriever
                     .ToArray());
 
         return new CustomerModel(tracksData, customerCampaignsData,
-            campaignAcceptsEnumerable, artifactData,
+            campaignAccepts, artifactData,
             new Dictionary<Guid, int>());
     }
     
     private static string GetCampaignCacheKey(string customerId, UtmOptions utmOptions, GetCampaignsPageRequest request, Guid publisherId)
     {
-        var fullRequestString = new { customerId, utmOptions, request, publisherId };
+        var fullRequest = new { customerId, utmOptions, request, publisherId };
 
-        var jsonSTring = JsonConvert.SerializeObject(fullRequestString);
+        var jsonString = JsonConvert.SerializeObject(fullRequest);
         
-        var bytesArray = Encoding.UTF8.GetBytes(jsonSTring);
+        var bytesArray = Encoding.UTF8.GetBytes(jsonString);
 
         using var sha = System.Security.Cryptography.SHA256.Create();
         
