@@ -152,12 +152,12 @@ public class EventHandler: INotificationHandler<EventIn>
 			return;
 		}
 		
-		var cachePlatformDb = _redisDatabaseProvider.GetDatabase();
+		var cache = _redisDatabaseProvider.GetDatabase();
 		
-		cachePlatformDb.KeyDelete(
+		cache.KeyDelete(
 			CacheKeys.CustomerCampaignsData(notification.CustomerId, notification.PublisherId));
         
-        cachePlatformDb.KeyDelete(CacheKeys.CustomerCampaignPermission(notification.CustomerId,
+        cache.KeyDelete(CacheKeys.CustomerCampaignPermission(notification.CustomerId,
             notification.UtmOptions, notification.PublisherId));
     }
 }

@@ -45,7 +45,7 @@ public class TabsRetriever : ITabsRetriever
     {
         if (!string.IsNullOrEmpty(request.CampaignCode))
         {
-            var campaignTags = await _dbContext.Campaigns
+            var campaign = await _dbContext.Campaigns
                 .Where(x => x.PublisherId == publisherId)
                 .Select(x =>  new
                 {
@@ -54,11 +54,11 @@ public class TabsRetriever : ITabsRetriever
                 })
                 .FirstOrDefaultAsync(x => x.Code == request.CampaignCode);
             
-            if(campaignTags?.Tags != null)
+            if(campaign?.Tags != null)
             {
                 foreach (var tab in tabs)
                 {
-                    if (campaignTags.Tags.Intersect(tab.Tags).Any())
+                    if (campaign.Tags.Intersect(tab.Tags).Any())
                     {
                         return tab;
                     }

@@ -18,10 +18,10 @@ public class QueryHandler(IMediator mediator, PublisherBackendDbContext dbContex
         var campaignIds = request.Campaigns.Select(x => x.Id).ToArray();
         var tracks = new List<global::Platform.Campaign.Management.Contracts.TracksForPublisher.Track>(100);
         uint page = 0;
-        var pageCount = 100;
+        uint pageCount = 100;
         while (true)
         {
-            var tmpTracks = await mediator.Send(
+            var tracksPage = await mediator.Send(
                 new global::Platform.Campaign.Management.Contracts.TracksForPublisher.GetTracksPage.Query
                 {
                     PublisherId = request.PublisherId,
@@ -29,10 +29,10 @@ public class QueryHandler(IMediator mediator, PublisherBackendDbContext dbContex
                     CampaignIds = campaignIds,
                     SkipTotalCount = true,
                     Page = page++,
-                    PageCount = (uint)pageCount
+                    PageCount = pageCount
                 });
-            tracks.AddRange(tmpTracks.Items);
-            if (tmpTracks.Items.Count != pageCount) break;
+            tracks.AddRange(tracksPage.Items);
+            if (tracksPage.Items.Count != pageCount) break;
         }
         var campaignTracks = tracks.Select(x => new TrackModel{
             Id = x.Id,
@@ -63,7 +63,7 @@ public class QueryHandler(IMediator mediator, PublisherBackendDbContext dbContex
             .ToDictionary(x => x.Key, x => x.ToArray());
         
         
-        var cCampaigns = request.CustomerCampaignPermissions
+        var customerCampaigns = request.CustomerCampaignPermissions
             .Where(x =>  request.Campaigns.Select(c => c.Code).Contains(x.CampaignCode))
             .Select(x =>
             {
@@ -72,7 +72,7 @@ public class QueryHandler(IMediator mediator, PublisherBackendDbContext dbContex
                     campaign.Mechanics?.FirstOrDefault(m => m.Id == x.CampaignMechanicsId)?.Code);
             });
 
-        var customerCampaignModels = cCampaigns.GroupBy(x => x.CampaignId)
+        var customerCampaignModels = customerCampaigns.GroupBy(x => x.CampaignId)
             .ToDictionary(x => x.Key, x => x.MaxBy(t => t.CreatedAt))!;
         
         var finishedCampaignDates = await dbContext.CustomerCampaignAccepts
@@ -102,7 +102,7 @@ public class QueryHandler(IMediator mediator, PublisherBackendDbContext dbContex
             .ToDictionary(x => x.Key, x =>
                 x.Select(t => new CampaignArtifact(t.ArtifactName, t.ArtifactValue, t.IsDepleted)).ToArray());
 
-        var campaignRetriever = await configHub.GetValue<Campaigns.Options.CampaignRetriever>("campaignRetrievement.campaign", request.PublisherId);
+        var campaignRetriever = await configHub.GetValue<Campaigns.Options.CampaignRetriever>(Campaigns.Options.CampaignRetriever.ConfigPath, request.PublisherId);
         var campaignProfiles = campaignRetriever.CanSortByProfile
             ? await dbContext.CustomerProfiles
                 .AsNoTracking()
